@@ -1,0 +1,110 @@
+using System;
+using System.DirectoryServices.AccountManagement;
+using System.Runtime.Versioning;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Windows;
+namespace Oblatix.ManicTime.Server.Users
+{
+  [SupportedOSPlatform("windows")]
+  public class WindowsUserFinder : IWindowsUserFinder
+  {
+    public WindowsUser Find(string username)
+    {
+      // Bare names get the machine's NetBIOS domain prefix, so "bob" becomes "DOMAIN\bob"; names
+      // with a backslash or "@" are used as given.
+      var fullUsername = username.Contains('\\') || username.Contains('@')
+        ? username
+        : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username;
+      var account = new NTAccount(fullUsername);
+      try
+      {
+        var nativeType = account.Translate(typeof (SecurityIdentifier));
+        return FindByIdentityReference(nativeType);
+      }
+      catch (SystemException)
+      {
+        return null;
+      }
+    }
+
+    public WindowsUser FindBySecurityId(string securityIdentifier)
+    {
+      return FindByIdentityReference(new SecurityIdentifier(securityIdentifier));
+    }
+
+    /// <summary>
+    /// Runs on a separate task; errors are logged and give null, while cancellation can still end
+    /// the task as cancelled.
+    /// </summary>
+    public Task<string?> GetDisplayNameAsync(string securityIdentifier, CancellationToken cancellationToken)
+    {
+      return Task.Factory.StartNew(delegate (object state)
+      {
+        try
+        {
+          // The local machine is searched before the domain, so a local account with the same SID
+          // wins.
+          var contextTypeArray = new ContextType[2]
+          {
+            ContextType.Machine,
+            ContextType.Domain
+          };
+          foreach (var contextType in contextTypeArray)
+          {
+            cancellationToken.ThrowIfCancellationRequested();
+            var displayName = GetDisplayName(securityIdentifier, contextType);
+            cancellationToken.ThrowIfCancellationRequested();
+            if (displayName != null)
+            {
+              return displayName;
+            }
+          }
+        }
+        catch (Exception ex)
+        {
+          ApplicationLog.WriteError(ex);
+        }
+        return null;
+      }, cancellationToken);
+    }
+
+    private string? GetDisplayName(string securityIdentifier, ContextType contextType)
+    {
+      try
+      {
+        using (var principalContext = new PrincipalContext(contextType))
+        {
+          var userPrincipal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+          // A found principal with no display name returns null, which makes the caller try the
+          // next context.
+          if (userPrincipal != null) return userPrincipal.DisplayName;
+        }
+      }
+      catch (Exception ex)
+      {
+        ApplicationLog.WriteError(ex);
+      }
+      return null;
+    }
+
+    /// <summary>
+    /// Returns null when the SID maps to no account.
+    /// </summary>
+    private WindowsUser FindByIdentityReference(IdentityReference identityReference)
+    {
+      try
+      {
+        var translatedSecurityId = identityReference.Translate(typeof (NTAccount));
+
+        return new WindowsUser(identityReference.ToString(), translatedSecurityId.Value, GetDisplayNameAsync);
+      }
+      catch (IdentityNotMappedException)
+      {
+        return null;
+      }
+    }
+  }
+}
