@@ -2,17 +2,11 @@ using System;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Runtime.Versioning;
-using Oblatix.ManicTime.Program;
 using System.Linq;
 using System.Net.Mail;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.Framework.DataBinding;
-using Oblatix.ManicTime.Properties;
-using Oblatix.ManicTime.Server.FileCacheExtensions;
 using Oblatix.ManicTime.Server.FileCaching;
-using Oblatix.ManicTime.Shared.Activities;
-using Oblatix.ManicTime.Shared.Preferences;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -22,91 +16,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser,
-          CancellationToken cancellationToken)
-        {
-            return await _userDatabase.SaveAsync(
-              new ServerUser(manicTimeUser, new PasswordReset(manicTimeUser.PasswordResetSecret), Timestamp.UtcNow),
-              cancellationToken);
-        }
-
-        public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser,
-          CancellationToken cancellationToken)
-        {
-            var serverUser = await _userDatabase.SingleOrDefaultAsync(
-              UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserNames(manicTimeUser.UserName),
-              cancellationToken);
-            // With no undeleted user of that name, this falls back to a normal reset that saves a
-            // new user.
-            if (serverUser == null)
-            {
-                return await ResetPasswordAsync(manicTimeUser, cancellationToken);
-            }
-
-            // A hard reset keeps the stored id, database version, preferences, statistics and
-            // settings. It takes new credentials and secrets from the given user, clears the mail
-            // error and voids any pending reset.
-            serverUser = new ServerUser(
-              serverUser.Id,
-              serverUser.DatabaseVersion,
-              manicTimeUser.Password,
-              manicTimeUser.Token,
-              manicTimeUser.CookieSecret,
-              manicTimeUser.LockSecret,
-              manicTimeUser.PasswordResetSecret,
-              manicTimeUser.DisplayName ?? serverUser.DisplayName,
-              serverUser.Preferences,
-              PasswordReset.Invalidated,
-              serverUser.Deleted,
-              "",
-              serverUser.ActivityStatistics.ReplaceBy(ActivityStatistics.TimelineIntervals),
-              serverUser.Started,
-              serverUser.Modified,
-              serverUser.CreatedModified,
-              serverUser.TimelinePublicSettings,
-              null,
-              null,
-              null,
-              serverUser.WearableAccessFlags,
-              serverUser.WearableToken,
-              serverUser.Email,
-              serverUser.WorkHours,
-              serverUser.CustomWorkHours,
-              serverUser.Language,
-              serverUser.EmailReportSettings,
-              serverUser.UseOfflineTracker,
-              serverUser.LoginSettings);
-            return await _userDatabase.SaveAsync(serverUser, cancellationToken);
-        }
-
-        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-        {
-            // The cutoff is now minus the reset lifetime. For example, with a lifetime of 60
-            // minutes at 12:00 the cutoff is 11:00, and every user the query returns for it is
-            // invalidated.
-            var users = await _userDatabase.GetAsync(
-              UserDatabaseQuery.AllNotMarkedAsDeleted.NotInactivatedInTheLast(
-                  Timestamp.UtcNow.AddMinutes(-UserSettings.Default.PasswordResetLifetimeInMinutes)),
-              cancellationToken);
-            await _userDatabase.SaveAsync(users.Select(a => a.Invalidate()), cancellationToken);
-        }
-
-        public async Task SetMailErrorAsync(
-          int userId,
-          string mailError,
-          CancellationToken cancellationToken)
-        {
-            var user = (await _userDatabase.GetAsync(
-                UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserIds(userId),
-                cancellationToken)).SingleOrDefault();
-
-            // An unknown or deleted user id is ignored, with no error.
-            if (user != null)
-            {
-                await _userDatabase.SaveAsync(user.SetMailError(mailError), cancellationToken);
-            }
-        }
-
         [SupportedOSPlatform("windows")]
         private async Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
         {
@@ -133,7 +42,7 @@ namespace Oblatix.ManicTime.Server.Users
                 if ((searcher.FindOne() as UserPrincipal)?.DisplayName is string name)
                 {
                     await _userDatabase.SaveAsync(
-                        user.SetDisplayName(name),
+                        user.Update(user.Username, name),
                         cancellationToken);
                 }
             }
@@ -205,7 +114,7 @@ namespace Oblatix.ManicTime.Server.Users
             // before the next begins.
             foreach (var timelineId in await timelineDatabase.GetAsync(query, cancellationToken))
             {
-                await _timelineService.DeleteAsync(timelineId, cancellationToken);
+                await _timelineService.DeleteTimelineAsync(timelineId, cancellationToken);
             }
 
             query = new LegacyTimelineDatabaseQuery<int>(
@@ -214,7 +123,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             foreach (var timelineId in await timelineDatabase.GetAsync(query, cancellationToken))
             {
-                await _timelineService.DeleteAsync(timelineId, cancellationToken);
+                await _timelineService.DeleteTimelineAsync(timelineId, cancellationToken);
             }
         }
 
@@ -245,7 +154,7 @@ namespace Oblatix.ManicTime.Server.Users
             // user is saved only after both have finished.
             await _databaseService.PurgeAll(serverUser.Id, cancellationToken);
             await _timelineService.ScanAllTimelines(serverUser.Id, cancellationToken);
-            return await _userDatabase.SaveAsync(serverUser.Invalidate(), cancellationToken);
+            return await _userDatabase.SaveAsync(serverUser.Deactivate(), cancellationToken);
         }
 
         public async Task RemoveAllAsync(

@@ -23,8 +23,8 @@ namespace Oblatix.ManicTime.Server.Users
 
         foreach (var userSource in userSources)
         {
-          var getOrCreateResult = await GetOrCreateUser(userSource, cancellationToken).ConfigureAwait(false);
-          result.Add(getOrCreateResult.User);
+          var getOrCreateResult = await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
+          result.Add(getOrCreateResult.ServerUser);
         }
 
         // Duplicates are renamed before names are refreshed and deleted accounts are cleared, so

@@ -3,10 +3,8 @@ using System.Linq;
 using System.Net.Mail;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Core.Configuration;
 using Oblatix.ManicTime.Core.Security;
 using Oblatix.ManicTime.Core.Tools;
-using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -14,7 +12,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        private readonly IUserDatabase _userDatabase;
         private readonly IPasswordHasher _passwordHasher;
 
         public UserService(

@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Web;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;

@@ -9,22 +9,14 @@ using System.Runtime.Versioning;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Handlers.Apps.Models;
-using Oblatix.ManicTime.Server.Handlers.Users.ChangePassword;
-using Oblatix.ManicTime.Server.Handlers.Users.Models;
-using Oblatix.ManicTime.Server.ManicTimeServer.jobs;
 using Oblatix.ManicTime.Server.ManicTimeServer.ManageServer;
-using Oblatix.ManicTime.Server.ManicTimeServer.settings;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Security.Roles;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Server.Timelines.Legacy;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Security.SessionTokens;
-using Oblatix.ManicTime.Shared.Security.TimelineRoles;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -40,9 +32,10 @@ namespace Oblatix.ManicTime.Server.Users
     private readonly TeamDatabase _teamDatabase;
     private readonly IWindowsUserFinder _windowsUserFinder;
     private readonly ITimelineService _timelineService;
-    private readonly PasswordHasher _passwordHasher;
     private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
     private readonly GlobalAppSettings _globalAppSettings;
+    private readonly DatabaseService _databaseService;
+    private readonly AuditlogService _auditlogService;
 
     public bool CanEditUsers => true;
 
@@ -53,7 +46,9 @@ namespace Oblatix.ManicTime.Server.Users
                        ITimelineService timelineService,
                        PasswordHasher passwordHasher,
                        ScreenshotsDiagnosticsService screenshotsDiagnosticsService,
-                       GlobalAppSettings globalAppSettings)
+                       GlobalAppSettings globalAppSettings,
+                       DatabaseService databaseService,
+                       AuditlogService auditlogService)
     {
       _userDatabase = userDatabase;
       _windowsUserFinder = windowsUserFinder;
@@ -63,6 +58,8 @@ namespace Oblatix.ManicTime.Server.Users
       _timelineService = timelineService;
       _teamDatabase = teamDatabase;
       _passwordHasher = passwordHasher;
+      _databaseService = databaseService;
+      _auditlogService = auditlogService;
     }
 
     public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
@@ -92,7 +89,7 @@ namespace Oblatix.ManicTime.Server.Users
           // Only the deleted user's id is removed from the team; the other members and their order
           // stay as they were.
           var usersWithoutDeleted = team.UserIds.Where(x => x != userId);
-          await _teamDatabase.UpdateTeamAsync(team with { UserIds = usersWithoutDeleted.ToList() }, cancellationToken);
+          await _teamDatabase.SaveAsync(team with { UserIds = usersWithoutDeleted.ToList() }, cancellationToken);
         }
       }
 
@@ -153,7 +150,7 @@ namespace Oblatix.ManicTime.Server.Users
           if (string.IsNullOrEmpty(displayName) || displayName == windowsUser.DisplayName)
             continue;
 
-          await _userDatabase.UpdateAsync(windowsUser with { DisplayName = displayName }, cancellationToken);
+          await _userDatabase.SaveAsync(windowsUser with { DisplayName = displayName }, cancellationToken);
         }
         catch (COMException)
         {
@@ -201,7 +198,7 @@ namespace Oblatix.ManicTime.Server.Users
     [SupportedOSPlatform("windows")]
     public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
     {
-      var users = await _userDatabase.GetUsersAsync(cancellationToken);
+      var users = await _userDatabase.GetAllUsersAsync(cancellationToken);
 
       var usersWithoutDomain = users.Where(x => x.Domain == null).ToArray();
 
@@ -218,143 +215,11 @@ namespace Oblatix.ManicTime.Server.Users
           // Gives a name like "DOMAIN\name". Domain itself stays null, so only the username
           // changes.
           user.Username = $@"{wmiDomain}\{user.Username}";
-          await _userDatabase.UpdateAsync(user, cancellationToken);
+          await _userDatabase.SaveAsync(user, cancellationToken);
         }
       }
     }
 
-    /// <summary>
-    /// Users are resolved one at a time, in input order, so the result array lines up index by
-    /// index with userSources.
-    /// </summary>
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-    {
-      var users = new List<ServerUser>();
-
-      foreach (var userSource in userSources)
-      {
-        var result = await GetOrCreateUserAsync(userSource, cancellationToken);
-        users.Add(result.User);
-      }
-
-      return users.ToArray();
-    }
-
     private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
-
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-      // Serializes callers per NameWithDomain, so two concurrent sign-ins for the same name cannot
-      // both miss the lookup and create duplicate users. Different names do not block each other.
-      using var _ = await _getOrCreateUserLock.LockAsync(userSource.NameWithDomain);
-
-      if (userSource is ManicTimeUser manicTimeUser)
-      {
-        var user = await _userDatabase.GetByNameWithDomainAsync(userSource.NameWithDomain, cancellationToken);
-
-        // An existing local user is returned as is. Only an unknown name creates a new user.
-        if (user != default)
-          return new GetOrCreateUserResult(user);
-
-        return new GetOrCreateUserResult(await CreateUserAsync(manicTimeUser, cancellationToken));
-      }
-      else if (userSource is WindowsUser windowsUser)
-      {
-        return new GetOrCreateUserResult(await GetAsync(windowsUser, cancellationToken));
-      }
-      else
-      {
-        throw new InvalidOperationException($@"Unhandled {nameof(userSource)} type");
-      }
-    }
-
-    public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-      var user = await _userDatabase.GetByNameWithDomainAsync(userSource.NameWithDomain, cancellationToken);
-
-      if (user != default)
-        return user;
-
-      if (userSource is WindowsUser windowsUser)
-      {
-        // A newly created Windows user starts with no display name;
-        // UpdateNamesFromActiveDirectoryAsync can fill it in later from the directory.
-        windowsUser = windowsUser with { DisplayName = null };
-        return await CreateUserAsync(windowsUser, cancellationToken);
-      }
-      else if (userSource is ManicTimeUser manicTimeUser)
-      {
-        return await CreateUserAsync(manicTimeUser, cancellationToken);
-      }
-      else
-      {
-        throw new InvalidOperationException($@"Unhandled {nameof(userSource)} type");
-      }
-    }
-
-    public async Task<ServerUser> CreateUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-      var serverUser = new ServerUser()
-                       {
-                         Id = -1,
-                         Username = user.Username,
-                         Domain = user.Domain,
-                         DisplayName = user.DisplayName,
-                         IsLocked = false,
-                         IdentityProvider = user.IdentityProvider
-                       };
-
-      return await _userDatabase.CreateUserAsync(serverUser, cancellationToken);
-    }
-
-    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-      var manicTimeUser = await _userDatabase.GetByNameWithDomainAsync(user.NameWithDomain, cancellationToken);
-
-      // This returns null both for unknown users and for non-local accounts such as Windows
-      // sign-ins, since a null user also fails the provider comparison. So only ManicTime-provider
-      // users are ever unlocked.
-      if (manicTimeUser?.IdentityProvider != ManicTimeIdentityProviders.ManicTime)
-        return null;
-
-      if (manicTimeUser != null)
-      {
-        var newUser = manicTimeUser with { IsLocked = false };
-        return await _userDatabase.UpdateAsync(newUser, cancellationToken);
-      }
-
-      return null;
-    }
-
-    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-      var manicTimeUser = await _userDatabase.GetByNameWithDomainAsync(user.NameWithDomain, cancellationToken);
-
-      // As in UnlockUserAsync, only existing ManicTime-provider users can be locked; every other
-      // case returns null.
-      if (manicTimeUser?.IdentityProvider != ManicTimeIdentityProviders.ManicTime)
-        return null;
-
-      if (manicTimeUser != null)
-      {
-        var newUser = manicTimeUser with { IsLocked = true };
-        return await _userDatabase.UpdateAsync(newUser, cancellationToken);
-      }
-
-      return null;
-    }
-
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-      var user = await _userDatabase.GetByNameWithDomainAsync(manicTimeUser.NameWithDomain, cancellationToken);
-
-      // Resets the user to the hasher's default password hash. The user must already exist,
-      // because the result of the lookup is used without a null check.
-      user.PasswordHash = _passwordHasher.DefaultPasswordHash;
-
-      await _userDatabase.UpdateAsync(user, cancellationToken);
-
-      return user;
-    }
   }
 }

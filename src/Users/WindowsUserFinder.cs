@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Linq;
 using System.DirectoryServices.AccountManagement;
 using System.Runtime.Versioning;
 using System.Security.Principal;
@@ -28,6 +30,20 @@ namespace Oblatix.ManicTime.Server.Users
       {
         return null;
       }
+    }
+
+    /// <summary>
+    /// The NetBIOS domain of the account that Find resolves for the name, or null. An account
+    /// already in the bag gives null; each account returned is added to the bag.
+    /// </summary>
+    public string? FindUser(string username, ConcurrentBag<string> samAccountNames)
+    {
+      var windowsUser = Find(username);
+      if (windowsUser == null || samAccountNames.Contains(windowsUser.Username, StringComparer.OrdinalIgnoreCase))
+        return null;
+      samAccountNames.Add(windowsUser.Username);
+      var separator = windowsUser.Username.IndexOf('\\');
+      return separator > 0 ? windowsUser.Username.Substring(0, separator) : null;
     }
 
     public WindowsUser FindBySecurityId(string securityIdentifier)

@@ -1,0 +1,19 @@
+using System;
+
+namespace Oblatix.ManicTime.Server.Services
+{
+  /// <summary>
+  /// Marks a class that the start registers as the given service, one instance per lifetime scope
+  /// (per request in the web host).
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public class ServiceAttribute : Attribute
+  {
+    public ServiceAttribute(Type serviceType)
+    {
+      ServiceType = serviceType;
+    }
+
+    public Type ServiceType { get; }
+  }
+}

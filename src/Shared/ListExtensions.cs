@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Oblatix.ManicTime.Shared
+{
+  public static class ListExtensions
+  {
+    public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
+    {
+      foreach (var item in items)
+        list.Remove(item);
+    }
+  }
+}
