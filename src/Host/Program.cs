@@ -79,7 +79,7 @@ namespace Oblatix.ManicTime.Server.Host
       app.Configuration["DataFolder"] = dataFolder;
       FileCache.Folder = dataFolder;
       LicenseConfiguration.DataFolder = dataFolder;
-      ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Oblatix.ManicTime.Server");
+      ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Server");
       await using (var context = await app.Services.GetRequiredService<IDbContextFactory<ServerDbContext>>().CreateDbContextAsync())
         await context.Database.EnsureCreatedAsync();
       await CreateAdministratorAsync(app);

@@ -113,11 +113,13 @@ namespace Server.Tests
     }
 
     [Fact]
-    public async Task WindowsUserDetailsComeFromTheLookup()
+    public async Task WindowsUserNamesComeFromTheDirectory()
     {
-      var user = new WindowsUser("S-1-5-21-5", @"DOM\eve", (sid, _) => Task.FromResult(sid == "S-1-5-21-5" ? "Eve" : null));
-      Assert.Equal("Eve", (await user.GetUserDetailsAsync(TimeSpan.FromSeconds(1), default)).Name);
-      Assert.Null((await new WindowsUser("S-1-5-21-5", @"DOM\eve").GetUserDetailsAsync(TimeSpan.FromSeconds(1), default)).Name);
+      var stored = (await _server.Users.GetOrCreateUserAsync(new WindowsUser("S-1-5-21-5", @"DOM\eve.old"), default)).ServerUser;
+      Assert.Equal("", stored.DisplayName);
+      await _server.Users.UpdateNameFromActiveDirectory(stored, default);
+      var updated = (await _server.Users.GetAsync(new WindowsUser("S-1-5-21-5", null), default));
+      Assert.Equal((@"DOM\eve", "Eve S-1-5-21-5"), (updated.Username, updated.DisplayName));
     }
 
     [Fact]

@@ -43,19 +43,20 @@ namespace Server.Tests
 
     protected override IHost CreateHost(IHostBuilder builder)
     {
-      builder.ConfigureContainer<ContainerBuilder>(container => container.RegisterType<Directory>().As<IWindowsUserFinder>());
+      builder.ConfigureContainer<ContainerBuilder>(container => container.RegisterType<KnownAccounts>().As<IWindowsUserFinder>());
       return base.CreateHost(builder);
     }
 
     /// <summary>
-    /// The Windows directory as tests see it: "DOM\Twin" is the account S-1-5-21-102, no other
-    /// account is known.
+    /// The Windows directory as tests see it: "DOM\Twin" is the account S-1-5-21-102, and
+    /// S-1-5-21-5 is "DOM\eve", whose display name the lookup gives; no other account is known.
     /// </summary>
-    private class Directory : IWindowsUserFinder
+    private class KnownAccounts : IWindowsUserFinder
     {
       public WindowsUser Find(string username) => username == @"DOM\Twin" ? new WindowsUser("S-1-5-21-102", username) : null;
 
-      public WindowsUser FindBySecurityId(string securityIdentifier) => null;
+      public WindowsUser FindBySecurityId(string securityIdentifier) =>
+        securityIdentifier == "S-1-5-21-5" ? new WindowsUser(securityIdentifier, @"DOM\eve", (sid, _) => Task.FromResult("Eve " + sid)) : null;
 
       public string FindUser(string username, ConcurrentBag<string> samAccountNames) => null;
     }
@@ -102,8 +103,8 @@ namespace Server.Tests
     {
       base.Dispose(disposing);
       SqliteConnection.ClearAllPools();
-      if (System.IO.Directory.Exists(DataFolder))
-        System.IO.Directory.Delete(DataFolder, true);
+      if (Directory.Exists(DataFolder))
+        Directory.Delete(DataFolder, true);
     }
   }
 

@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.ManicTimeServer.ManageServer;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Teams;
@@ -106,6 +107,21 @@ namespace Server.Tests
       await AssertNoReferencesAsync(first, firstTeam);
       await AssertNoReferencesAsync(second, secondTeam);
       Assert.False(Directory.Exists(Path.Combine(_server.DataFolder, "temporary-screenshots", second.UserId.ToString())));
+    }
+
+    [Fact]
+    public async Task DeletingUserTimelinesLeavesOtherOwnersTimelines()
+    {
+      var (user, _) = await UserWithReferencesAsync("timelines@example.com");
+      using (var context = Context())
+      {
+        context.Add(new Timeline { TimelineKey = "timelines/other", UserId = 4343 });
+        await context.SaveChangesAsync();
+      }
+      await _users.DeleteUserTimelines(user.UserId, default);
+      var left = await _server.Get<ITimelineService>().GetTimelinesAsync(default);
+      Assert.DoesNotContain(left, t => t.OwnerId == user.UserId);
+      Assert.Contains(left, t => t.TimelineKey == "timelines/other");
     }
 
     [Fact]

@@ -4,7 +4,7 @@ namespace Oblatix.ManicTime.Shared.Profiling
 {
   public static class Profiler
   {
-    private static readonly ActivitySource _source = new("Oblatix.ManicTime.Server");
+    private static readonly ActivitySource _source = new("Server");
 
     /// <summary>
     /// Starts an activity that ends when it is disposed; null when nobody listens.

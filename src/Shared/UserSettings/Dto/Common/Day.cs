@@ -1,7 +1,7 @@
 namespace Oblatix.ManicTime.Shared.UserSettings.Dto.Common
 {
   /// <summary>
-  /// A week day (0 is Sunday) and the times of that day when tracking is on.
+  /// A week day and the times of that day when tracking is on.
   /// </summary>
   public class Day
   {
