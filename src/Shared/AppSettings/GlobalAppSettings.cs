@@ -65,8 +65,16 @@ namespace Oblatix.ManicTime.Shared.AppSettings
       if (lockTimeout != null)
         timeout.CancelAfter(lockTimeout.Value);
       var scopeLock = await _scopeLocks.LockAsync(scope.Type + "/" + scope.Id, timeout.Token).ConfigureAwait(false);
-      await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-      return new AppSettingsUpdater(Load(context, scope), (document, token) => SaveAsync(scope, document, token), scopeLock);
+      try
+      {
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        return new AppSettingsUpdater(Load(context, scope), (document, token) => SaveAsync(scope, document, token), scopeLock);
+      }
+      catch
+      {
+        scopeLock.Dispose();
+        throw;
+      }
     }
 
     private static JObject Load(ServerDbContext context, SettingsScope scope)

@@ -23,9 +23,8 @@ namespace Oblatix.ManicTime.Shared.AsyncHelpers
       SemaphoreSlim semaphore;
       lock (_locks)
       {
-        var entry = _locks.TryGetValue(key, out var existing) ? existing : (new SemaphoreSlim(1, 1), 0);
-        _locks[key] = (entry.Item1, entry.Item2 + 1);
-        semaphore = entry.Item1;
+        (semaphore, var users) = _locks.TryGetValue(key, out var entry) ? entry : (new SemaphoreSlim(1, 1), 0);
+        _locks[key] = (semaphore, users + 1);
       }
 
       try
