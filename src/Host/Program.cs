@@ -46,7 +46,7 @@ namespace Oblatix.ManicTime.Server.Host
         {
           var service = type.GetCustomAttribute<ServiceAttribute>();
           if (service != null)
-            container.RegisterType(type).As(service.ServiceType).InstancePerLifetimeScope();
+            container.RegisterType(type).As(service.ServiceType).SingleInstance();
         }
       });
 

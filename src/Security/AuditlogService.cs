@@ -11,7 +11,6 @@ namespace Oblatix.ManicTime.Server.Security
   {
     public int Id { get; set; }
     public int UserId { get; set; }
-    public string Message { get; set; }
   }
 
   [Service(typeof(AuditlogService))]

@@ -3,8 +3,8 @@ using System;
 namespace Oblatix.ManicTime.Server.Services
 {
   /// <summary>
-  /// Marks a class that the start registers as the given service, one instance per lifetime scope
-  /// (per request in the web host).
+  /// Marks a class that the start registers as the given service, one instance for the whole
+  /// program, shared by all requests.
   /// </summary>
   [AttributeUsage(AttributeTargets.Class)]
   public class ServiceAttribute : Attribute

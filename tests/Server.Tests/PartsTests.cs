@@ -46,7 +46,7 @@ namespace Server.Tests
       var category = new RequestTelemetry();
       category.Properties["CategoryName"] = "microsoft.AspNetCore.Hosting";
       var otherCategory = new RequestTelemetry();
-      otherCategory.Properties["CategoryName"] = "Oblatix";
+      otherCategory.Properties["CategoryName"] = "Billing";
       foreach (var item in new ITelemetry[] { error, info, noSeverity, category, otherCategory })
         processor.Process(item);
 

@@ -41,13 +41,11 @@ namespace Server.Tests
     {
       var user = await _server.CreateUserAsync(username, Operation.EditSettings);
       using var context = Context();
-      var primary = new Timeline { TimelineKey = username + "/primary", UserId = user.UserId, IsPrimary = true };
-      context.AddRange(primary, new Timeline { TimelineKey = username + "/secondary", UserId = user.UserId });
-      var team = new Team { Name = username, UserIds = new List<int> { 999, user.UserId, 998 } };
-      context.AddRange(team, new AuditlogEntry { UserId = user.UserId, Message = "signed in" });
-      await context.SaveChangesAsync();
-      var sharing = new TimelineSharingInfo { TimelineId = primary.Id, UserId = user.UserId };
-      context.Add(sharing);
+      context.AddRange(new Timeline { TimelineKey = username + "/primary", UserId = user.UserId, IsPrimary = true },
+        new Timeline { TimelineKey = username + "/secondary", UserId = user.UserId });
+      var team = new Team { UserIds = new List<int> { 999, user.UserId, 998 } };
+      var sharing = new TimelineSharingInfo { UserId = user.UserId };
+      context.AddRange(team, new AuditlogEntry { UserId = user.UserId }, sharing);
       await context.SaveChangesAsync();
       context.Add(new SharedTimelineInvite { TimelineSharingInfoId = sharing.Id });
       await context.SaveChangesAsync();

@@ -10,6 +10,7 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Cryptography;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Server.Tests
@@ -47,6 +48,24 @@ namespace Server.Tests
       Assert.True(existing.Existed);
       Assert.Equal((created[0].UserId, @"DOM\ann.renamed", "Ann S-1-5-21-9"), (existing.ServerUser.UserId, existing.ServerUser.Username, existing.ServerUser.DisplayName));
       await Assert.ThrowsAsync<UserNotFoundException>(() => _users.GetOrCreateUserAsync(Source("nobody@example.com"), default));
+    }
+
+    [Fact]
+    public async Task GetOrCreateFromTwoRequestsAtOnceStoresOneUser()
+    {
+      async Task<GetOrCreateUserResult> Request()
+      {
+        await using var scope = _server.Services.CreateAsyncScope();
+        var source = new WindowsUser("S-1-5-21-300", @"DOM\both", async (sid, cancellationToken) =>
+        {
+          await Task.Delay(200, cancellationToken);
+          return "Both";
+        });
+        return await scope.ServiceProvider.GetRequiredService<IUserService>().GetOrCreateUserAsync(source, default);
+      }
+      var results = await Task.WhenAll(Request(), Request());
+      Assert.Equal(new[] { false, true }, results.Select(r => r.Existed).OrderBy(existed => existed));
+      Assert.Single(await _server.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey("Windows", "S-1-5-21-300")));
     }
 
     [Fact]

@@ -12,17 +12,17 @@ namespace Oblatix.ManicTime.Server.ManicTimeServer.ManageServer
   {
     private readonly IDbContextFactory<ServerDbContext> _contextFactory;
 
-    public DatabaseService(ServerDbContext database, IDbContextFactory<ServerDbContext> contextFactory)
+    public DatabaseService(IDbContextFactory<ServerDbContext> contextFactory)
     {
-      Database = database;
       _contextFactory = contextFactory;
       Timelines = new LegacyTimelineDatabases(contextFactory);
     }
 
     /// <summary>
-    /// The context of the current lifetime scope.
+    /// A new context on each read, for one query, so that requests at the same time never share
+    /// one; it opens and closes its connection for that query.
     /// </summary>
-    public ServerDbContext Database { get; }
+    public ServerDbContext Database => _contextFactory.CreateDbContext();
 
     public LegacyTimelineDatabases Timelines { get; }
 

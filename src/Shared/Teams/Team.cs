@@ -9,7 +9,6 @@ namespace Oblatix.ManicTime.Shared.Teams
   public record Team
   {
     public int Id { get; init; }
-    public string Name { get; init; }
     public List<int> UserIds { get; init; } = new();
 
     public IEnumerable<TeamMember> Members => UserIds.Select(userId => new TeamMember(userId));

@@ -6,7 +6,6 @@ namespace Oblatix.ManicTime.Shared.Timelines
   public class TimelineSharingInfo
   {
     public int Id { get; set; }
-    public int TimelineId { get; set; }
     public int UserId { get; set; }
   }
 
