@@ -16,7 +16,7 @@ namespace Oblatix.ManicTime.Shared.AppSettings
   [Service(typeof(GlobalAppSettings))]
   public class GlobalAppSettings
   {
-    private static readonly AsyncLockWithKey _scopeLocks = new(false);
+    private readonly AsyncLockWithKey _scopeLocks = new(false);
     private readonly IDbContextFactory<ServerDbContext> _contextFactory;
     private readonly ISettingsScopesAccessor _scopesAccessor;
 
