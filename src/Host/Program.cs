@@ -127,13 +127,13 @@ namespace Oblatix.ManicTime.Server.Host
       if (await userService.GetAsync(userService.CreateUserSource(username), default) != null)
         return;
 
-      var lockSecret = NewSecret();
+      var lockSecret = Encryption.EncodeLockSecret(NewSecret());
       await userService.CreateUserAsync(userService.CreateUserSource(username, lockSecret: lockSecret), default);
       var user = await userService.UnlockUserAsync(userService.CreateUserSource(username,
         password: password,
         token: Encryption.EncodeLockSecret(NewSecret()),
         cookieSecret: Encryption.EncodeLockSecret(NewSecret()),
-        lockSecret: Encryption.EncodeLockSecret(CryptoSecureHash.Hash(lockSecret))));
+        lockSecret: lockSecret));
 
       var serverRoles = scope.Resolve<ServerRoleDatabase>();
       foreach (var operation in new[] { Operation.EditSettings, Operation.CreateSetup })

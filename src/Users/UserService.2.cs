@@ -30,8 +30,8 @@ namespace Oblatix.ManicTime.Server.Users
 
             using var directories = await SystemDirectory.GetDirectoriesAsync();
 
-            var query = new UserPrincipal(directories.Context) { SamAccountName = user.Name };
-            var searcher = new PrincipalSearcher(query);
+            using var query = new UserPrincipal(directories.Context) { SamAccountName = user.Name };
+            using var searcher = new PrincipalSearcher(query);
 
             // Only the directory error with this one code is swallowed, and the display name is
             // then left unchanged. Any other exception propagates to the caller.
@@ -39,7 +39,8 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 // A user that is not found, or one with no display name, leaves the stored name as
                 // it is.
-                if ((searcher.FindOne() as UserPrincipal)?.DisplayName is string name)
+                using var found = searcher.FindOne();
+                if ((found as UserPrincipal)?.DisplayName is string name)
                 {
                     await _userDatabase.SaveAsync(
                         user.Update(user.Username, name),

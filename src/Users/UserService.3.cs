@@ -27,9 +27,11 @@ namespace Oblatix.ManicTime.Server.Users
           result.Add(getOrCreateResult.ServerUser);
         }
 
-        // Duplicates are renamed before names are refreshed and deleted accounts are cleared, so
-        // those steps see the final usernames.
+        // Duplicates are renamed, and the users read again, before names are refreshed and deleted
+        // accounts are cleared, so those steps and the result see the final usernames.
         await RenameDuplicateUsernames(cancellationToken).ConfigureAwait(false);
+        var renamed = await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserIds(result.Select(u => u.UserId).ToArray()), cancellationToken).ConfigureAwait(false);
+        result = result.Select(u => renamed.Single(r => r.UserId == u.UserId)).ToList();
         await UpdateNamesFromActiveDirectory(result, cancellationToken).ConfigureAwait(false);
         await RemoveAllDeletedUserReferences(cancellationToken).ConfigureAwait(false);
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Cryptography;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -100,8 +101,9 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 throw new ArgumentException("CreateUser arguments are invalid or misssing.");
             }
-            // Only the hash of the lock secret is stored, never the secret itself.
-            var lockSecretHash = CryptoSecureHash.Hash(manicTimeUser.LockSecret);
+            // The lock secret is stored decoded, as LockUserAsync stores it, so UnlockUserAsync
+            // matches the same secret.
+            var decodedLockSecret = Encryption.DecodeLockSecret(manicTimeUser.LockSecret);
             var serverUser = ServerUser.CreateNew(
                 "ManicTime",
                 manicTimeUser.UserKey,
@@ -110,7 +112,7 @@ namespace Oblatix.ManicTime.Server.Users
                 email: null,
                 initials: null,
                 passwordHash: null,
-                lockSecret: lockSecretHash,
+                lockSecret: decodedLockSecret,
                 passwordClientVersion: 1,
                 defaultPagesJson: null);
             serverUser = await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);

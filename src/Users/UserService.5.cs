@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server.Users
 				}
 
 				var dbUsers = await _userDatabase
-					.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken: CancellationToken.None)
+					.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken: cancellationToken)
 					.ConfigureAwait(false);
 				// SingleOrDefault throws if more than one non-deleted user shares this type and
 				// key. It yields null when there is none.

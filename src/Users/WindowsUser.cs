@@ -50,11 +50,18 @@ namespace Oblatix.ManicTime.Server.Users
 
     public async Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
     {
-      // The timeout argument is not used; only the cancellation token reaches the lookup.
-      var displayName = 
-        _getDisplayNameBySidAsync != null
-          ? await _getDisplayNameBySidAsync(UserKey, cancellationToken)
-          : null;
+      string? displayName = null;
+      try
+      {
+        displayName = 
+          _getDisplayNameBySidAsync != null
+            ? await _getDisplayNameBySidAsync(UserKey, cancellationToken).WaitAsync(timeout, cancellationToken)
+            : null;
+      }
+      catch (TimeoutException)
+      {
+        // A lookup that outlasts the timeout gives no name; the cancellation token still ends it.
+      }
     
       return new UserDetails(displayName);
     }

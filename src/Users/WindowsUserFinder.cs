@@ -79,7 +79,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
           }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
           ApplicationLog.WriteError(ex);
         }
@@ -93,7 +93,7 @@ namespace Oblatix.ManicTime.Server.Users
       {
         using (var principalContext = new PrincipalContext(contextType))
         {
-          var userPrincipal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+          using var userPrincipal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
           // A found principal with no display name returns null, which makes the caller try the
           // next context.
           if (userPrincipal != null) return userPrincipal.DisplayName;

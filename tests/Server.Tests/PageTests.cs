@@ -72,9 +72,11 @@ namespace Server.Tests
       Assert.Equal((string)file["server"]["accessToken"], (string)(await GetJsonAsync(admin, "ui-api/setup"))["server"]["accessToken"]);
 
       await _server.CreateUserAsync("client@example.com");
-      await _server.Users.CreateUserAsync(_server.Users.CreateUserSource("locked@example.com", lockSecret: "lock"), default);
+      await _server.Users.CreateUserAsync(_server.Users.CreateUserSource("locked@example.com", lockSecret: "bG9jaw"), default);
       foreach (var (username, status) in new[] { ("Client@example.com", "Success"), ("locked@example.com", "Locked"), ("unknown@example.com", "Invalid"), ("", "Invalid") })
         Assert.Equal($"\"{status}\"", await admin.GetStringAsync("ui-api/setup/checkUser?clientUsername=" + username));
+      var client = await _server.SignInAsync("client@example.com");
+      Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("ui-api/setup/checkUser?clientUsername=" + AdminName)).StatusCode);
     }
 
     [Fact]
@@ -112,6 +114,11 @@ namespace Server.Tests
       Assert.Equal(JTokenType.Null, page["server"]["password"].Type);
       Assert.Equal(JTokenType.Null, page["database"]["password"].Type);
       Assert.Equal("Acme\nKEY-1", (string)page["licensing"]["license"]);
+
+      Assert.Equal("false", await admin.GetStringAsync("ui-api/setup-obsolete/checkUser?clientUsername=bob"));
+      await _server.CreateUserAsync("nosetup@example.com");
+      var user = await _server.SignInAsync("nosetup@example.com");
+      Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("ui-api/setup-obsolete/checkUser?clientUsername=bob")).StatusCode);
     }
 
     [Fact]

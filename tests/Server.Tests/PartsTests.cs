@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ManicTimeServer.Controllers;
 using Oblatix.ManicTime.Server.AppInsights;
@@ -9,11 +10,13 @@ using Oblatix.ManicTime.Server.SharedReports;
 using Oblatix.ManicTime.Server.UserDataMoving.Target;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace Server.Tests
@@ -33,6 +36,17 @@ namespace Server.Tests
       public List<ITelemetry> Items { get; } = new();
 
       public void Process(ITelemetry item) => Items.Add(item);
+    }
+
+    private class CancelOnLog : ILogger
+    {
+      public CancellationTokenSource Source { get; } = new();
+
+      public IDisposable BeginScope<TState>(TState state) => null;
+
+      public bool IsEnabled(LogLevel logLevel) => true;
+
+      public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => Source.Cancel();
     }
 
     [Fact]
@@ -120,6 +134,19 @@ namespace Server.Tests
       await _server.Users.UpdateNameFromActiveDirectory(stored, default);
       var updated = (await _server.Users.GetAsync(new WindowsUser("S-1-5-21-5", null), default));
       Assert.Equal((@"DOM\eve", "Eve S-1-5-21-5"), (updated.Username, updated.DisplayName));
+
+      // The directory lookup fails here and logs the failure, which cancels the token while it runs.
+      var log = ApplicationLog.Logger;
+      var cancelOnLog = new CancelOnLog();
+      ApplicationLog.Logger = cancelOnLog;
+      try
+      {
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new WindowsUserFinder().GetDisplayNameAsync("S-1-5-21-5", cancelOnLog.Source.Token));
+      }
+      finally
+      {
+        ApplicationLog.Logger = log;
+      }
     }
 
     [Fact]

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -67,13 +66,13 @@ namespace Server.Tests
 
     /// <summary>
     /// Makes a local user as the start makes the administrator: create, then unlock with the
-    /// stored lock secret.
+    /// same lock secret.
     /// </summary>
     public async Task<ServerUser> CreateUserAsync(string username, params Operation[] operations)
     {
-      await Users.CreateUserAsync(Users.CreateUserSource(username, lockSecret: "lock"), default);
+      await Users.CreateUserAsync(Users.CreateUserSource(username, lockSecret: Encryption.EncodeLockSecret("lock")), default);
       var user = await Users.UnlockUserAsync(Users.CreateUserSource(username, password: Password, token: Encryption.EncodeLockSecret("token-" + username),
-        cookieSecret: Encryption.EncodeLockSecret("cookie"), lockSecret: Encryption.EncodeLockSecret(CryptoSecureHash.Hash("lock"))));
+        cookieSecret: Encryption.EncodeLockSecret("cookie"), lockSecret: Encryption.EncodeLockSecret("lock")));
       foreach (var operation in operations)
         await Get<ServerRoleDatabase>().AddServerRoleAsync(new ServerRole { UserId = user.UserId, Operation = operation }, default);
       return user;

@@ -97,6 +97,13 @@ namespace Server.Tests
       var link = JObject.Parse(await challenge.Content.ReadAsStringAsync())["links"].Single();
       Assert.Equal("manictime/token", (string)link["rel"]);
       Assert.Equal("http://localhost/api/token", (string)link["href"]);
+      var twoTypes = await _server.Server.SendAsync(c =>
+      {
+        c.Request.Path = "/ui-api/license";
+        c.Request.Headers.Authorization = "Bearer not-a-token";
+        c.Request.Headers.Accept = "application/json, text/json";
+      });
+      Assert.Equal((401, "application/json; charset=utf-8"), (twoTypes.Response.StatusCode, twoTypes.Response.ContentType));
       var wrong = await _server.Browser().PostAsync("api/token", Form(("grant_type", "password"), ("username", AdminName), ("password", "wrong")));
       Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
     }

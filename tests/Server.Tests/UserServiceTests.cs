@@ -71,12 +71,12 @@ namespace Server.Tests
     [Fact]
     public async Task LocalUserIsCreatedLockedAndUnlocked()
     {
-      var created = await _users.CreateUserAsync(Source("Local@Example.com", lockSecret: "first"), default);
-      Assert.Equal(("ManicTime", "local@example.com", CryptoSecureHash.Hash("first")), (created.UserType, created.UserKey, created.LockSecret));
-      await Assert.ThrowsAsync<ArgumentException>(() => _users.CreateUserAsync(Source("not-an-address", lockSecret: "first"), default));
+      var created = await _users.CreateUserAsync(Source("Local@Example.com", lockSecret: E("first")), default);
+      Assert.Equal(("ManicTime", "local@example.com", "first"), (created.UserType, created.UserKey, created.LockSecret));
+      await Assert.ThrowsAsync<ArgumentException>(() => _users.CreateUserAsync(Source("not-an-address", lockSecret: E("first")), default));
 
       Assert.Null(await _users.UnlockUserAsync(Source("local@example.com", "pw", E("token"), E("cookie"), E("wrong"))));
-      var unlocked = await _users.UnlockUserAsync(Source("local@example.com", "pw", E("token"), E("cookie"), E(created.LockSecret)));
+      var unlocked = await _users.UnlockUserAsync(Source("local@example.com", "pw", E("token"), E("cookie"), E("first")));
       Assert.Equal((null, "token", "cookie"), (unlocked.LockSecret, unlocked.Token, unlocked.CookieSecret));
       Assert.True(_server.Get<PasswordHasher>().VerifyPassword(unlocked.PasswordHash, "pw"));
 
@@ -102,7 +102,7 @@ namespace Server.Tests
       Assert.Equal((CryptoSecureHash.Hash("t3"), CryptoSecureHash.Hash("c3")), (hard.Token, hard.CookieSecret));
       Assert.Null(await _users.ResetPasswordHardAsync(Source("unknown@example.com", "hard", "t3", "c3"), default));
 
-      var locked = await _users.CreateUserAsync(Source("forgot-locked@example.com", lockSecret: "lock"), default);
+      var locked = await _users.CreateUserAsync(Source("forgot-locked@example.com", lockSecret: E("lock")), default);
       var lockedForget = Source("forgot-locked@example.com", resetSecret: E("reset"));
       lockedForget.PasswordResetDate = DateTime.Now;
       Assert.Null(await _users.ForgetPasswordAsync(lockedForget));
@@ -117,7 +117,7 @@ namespace Server.Tests
     [Fact]
     public async Task MailErrorIsKeptOnlyForInvitedLocalUsers()
     {
-      var invited = await _users.CreateUserAsync(Source("invited@example.com", lockSecret: "lock"), default);
+      var invited = await _users.CreateUserAsync(Source("invited@example.com", lockSecret: E("lock")), default);
       await _users.SetMailErrorAsync(invited.UserId, "mailbox full", default);
       Assert.Equal("mailbox full", (await _server.FindAsync("invited@example.com")).MailError);
 

@@ -59,9 +59,8 @@ namespace Oblatix.ManicTime.Server.Authentication.OAuth
                 var strings = accept.Split(',');
 
                 var mediaTypes = strings.Select(a => a.Trim());
-                // SingleOrDefault throws if more than one supported media type appears in the
-                // header.
-                var selectedMediaType = formatter.SupportedMediaTypes.SingleOrDefault(a => mediaTypes.Any(c => c.Equals(a, System.StringComparison.OrdinalIgnoreCase)));
+                // The formatter's first supported media type that appears in the header is used.
+                var selectedMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a => mediaTypes.Any(c => c.Equals(a, System.StringComparison.OrdinalIgnoreCase)));
                 if (selectedMediaType != null)
                 {
                     outputFormatterWriteContext.ContentType = new Microsoft.Extensions.Primitives.StringSegment(selectedMediaType);

@@ -46,6 +46,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
         [Authorize, HttpGet, Route("checkUser")]
         public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
         {
+            await _authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
+
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken))
                 return ClientValidStatus.Success;
 
@@ -109,7 +111,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
                     {
                         server.Username = model.ClientUsername.Trim();
 
-                        var userQuery = UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey("ManicTime", model.ClientUsername.ToLower());
+                        var userQuery = UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey("ManicTime", server.Username.ToLower());
                         var users = await _userDatabase.GetAsync(userQuery);
                         var user = users.SingleOrDefault(a => a.LockSecret == null);
                         server.AccessToken = user?.Token;

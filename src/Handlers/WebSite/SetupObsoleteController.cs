@@ -55,6 +55,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
 		[HttpGet("checkUser")]
 		public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
 		{
+			await this._authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
+
 			if (await this._authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken))
 			{
 				return true;
