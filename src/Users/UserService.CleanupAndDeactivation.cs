@@ -29,14 +29,14 @@ namespace Oblatix.ManicTime.Server.Users
           : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None))
       {
         var customWorkTimes = appSettingsUpdater.GetWorkTimeCustomWorkTime();
-        var customWorkTimesToDetete =
+        var customWorkTimesToDelete =
           customWorkTimes.Where(_ => _.Scope == CustomWorkTimeScope.User && _.UserId == userId)
             .ToArray();
         // Commits only when something matched, so a user with no custom work times causes no
         // write.
-        if (customWorkTimesToDetete.Any())
+        if (customWorkTimesToDelete.Any())
         {
-          customWorkTimes.RemoveRange(customWorkTimesToDetete);
+          customWorkTimes.RemoveRange(customWorkTimesToDelete);
           // The trimmed list is written back whole, replacing the stored one.
           appSettingsUpdater.SetWorkTimeCustomWorkTime(customWorkTimes); 
           await appSettingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);

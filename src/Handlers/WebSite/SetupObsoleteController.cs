@@ -264,7 +264,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
 
 			newDeploymentFile.PrivacyAndNotifications.ComingFromAwayNotification = !hideIcon && showAwayView;
 
-			this.ParseJsonTackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
+			this.ParseJsonTrackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 
 			newDeploymentFile.Tracking.AllowOffTheRecord = allowUserOffTheRecord;
 
@@ -332,7 +332,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
 			}
 		}
 
-		private void ParseJsonTackingSchedule(JsonDeploymentFile settings, bool enabled, string[] weekDays, string from, string to)
+		private void ParseJsonTrackingSchedule(JsonDeploymentFile settings, bool enabled, string[] weekDays, string from, string to)
 		{
 			if (!enabled || weekDays == null)
 				return;
