@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server.Users
             using var _ = Profiler.Task("UserService.GetOrCreateUserAsync");
             // Serializes get-or-create per user type and key, so two concurrent calls for the same
             // identity cannot both miss the lookup and each save a new record.
-            using var __ = await _getOrCreateUserLock.LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false);
+            using var userLock = await _getOrCreateUserLock.LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false);
             var userQuery = UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey(userSource.UserType, userSource.UserKey);
             var users = await _userDatabase.GetAsync(userQuery, cancellationToken).ConfigureAwait(false);
             // SingleOrDefault throws if more than one undeleted record matches, so the store must

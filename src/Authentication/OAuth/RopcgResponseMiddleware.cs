@@ -56,9 +56,7 @@ namespace Oblatix.ManicTime.Server.Authentication.OAuth
                 var accept = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ??
                              context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
 
-                var strings = accept.Split(',');
-
-                var mediaTypes = strings.Select(a => a.Trim());
+                var mediaTypes = accept.Split(',').Select(a => a.Trim());
                 // The formatter's first supported media type that appears in the header is used.
                 var selectedMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a => mediaTypes.Any(c => c.Equals(a, System.StringComparison.OrdinalIgnoreCase)));
                 if (selectedMediaType != null)
