@@ -68,18 +68,18 @@ namespace Oblatix.ManicTime.Server.Users
           .GroupBy(a => a.Username, StringComparer.InvariantCultureIgnoreCase)
           .ToDictionary(a => a.Key, a => a.ToArray())
           .Where(p => p.Value.Length > 1);
-        foreach (var user in usernameToUsers)
+        foreach (var usernameAndUsers in usernameToUsers)
         {
-          var windowsUser = _windowsUserFinder.Find(user.Key);
+          var windowsUser = _windowsUserFinder.Find(usernameAndUsers.Key);
           // The account whose UserKey matches the directory lookup keeps the name. If the lookup
           // finds nothing or no key matches, the first account from the database keeps it.
           // SingleOrDefault throws if two accounts share that key.
           var activeUser = windowsUser != null
-            ? user.Value.SingleOrDefault(a => a.UserKey == windowsUser.UserKey) ?? user.Value[0]
-            : user.Value[0];
+            ? usernameAndUsers.Value.SingleOrDefault(a => a.UserKey == windowsUser.UserKey) ?? usernameAndUsers.Value[0]
+            : usernameAndUsers.Value[0];
           var index = 0;
 
-          foreach (var anotherUser in user.Value.Where(u => u.UserId != activeUser.UserId))
+          foreach (var anotherUser in usernameAndUsers.Value.Where(u => u.UserId != activeUser.UserId))
           {
             // Renamed accounts get "_old", then "_old1", "_old2", and so on. For example, with
             // three "bob" rows and one kept, the other two become "bob_old" and "bob_old1". The

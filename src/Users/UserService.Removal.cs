@@ -59,7 +59,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             await _auditlogService.RemoveEntriesAsync(userId, cancellationToken);
 
-            var sharedTimelineInviteIds = await _databaseService.Database.TimelineSharingInfos
+            var timelineSharingInfoIds = await _databaseService.Database.TimelineSharingInfos
               .Where(ti => ti.UserId == userId).Select(ti => ti.Id)
               .ToArrayAsync(cancellationToken);
 
@@ -67,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Users
             // invites are found only through those ids; with the steps swapped the invites would
             // be left behind.
             await _databaseService.Database.SharedTimelineInvites
-              .Where(sti => sharedTimelineInviteIds.Contains(sti.TimelineSharingInfoId))
+              .Where(sti => timelineSharingInfoIds.Contains(sti.TimelineSharingInfoId))
               .DeleteFromQueryAsync(cancellationToken);
 
             await _databaseService.Database.TimelineSharingInfos

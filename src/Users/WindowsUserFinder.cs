@@ -23,8 +23,8 @@ namespace Oblatix.ManicTime.Server.Users
       var account = new NTAccount(fullUsername);
       try
       {
-        var nativeType = account.Translate(typeof (SecurityIdentifier));
-        return FindByIdentityReference(nativeType);
+        var securityIdentifier = account.Translate(typeof (SecurityIdentifier));
+        return FindByIdentityReference(securityIdentifier);
       }
       catch (SystemException)
       {
@@ -113,9 +113,9 @@ namespace Oblatix.ManicTime.Server.Users
     {
       try
       {
-        var translatedSecurityId = identityReference.Translate(typeof (NTAccount));
+        var account = identityReference.Translate(typeof (NTAccount));
 
-        return new WindowsUser(identityReference.ToString(), translatedSecurityId.Value, GetDisplayNameAsync);
+        return new WindowsUser(identityReference.ToString(), account.Value, GetDisplayNameAsync);
       }
       catch (IdentityNotMappedException)
       {

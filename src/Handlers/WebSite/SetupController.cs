@@ -66,8 +66,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
                     return user != null ? ClientValidStatus.Success : ClientValidStatus.Locked;
                 }
 
-                var passwordParts = clientUsername.Split('\\');
-                if (passwordParts.Length != 2)
+                var domainAndUsername = clientUsername.Split('\\');
+                if (domainAndUsername.Length != 2)
                     return ClientValidStatus.Invalid;
 
                 if (!updateClientPassword)
@@ -77,8 +77,8 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
                     clientPassword = deploymentFile?.Server?.Password;
                 }
                 
-                using var pc = new PrincipalContext(ContextType.Domain, passwordParts[0]);
-                return pc.ValidateCredentials(passwordParts[1], clientPassword) ? ClientValidStatus.Success : ClientValidStatus.Invalid;
+                using var pc = new PrincipalContext(ContextType.Domain, domainAndUsername[0]);
+                return pc.ValidateCredentials(domainAndUsername[1], clientPassword) ? ClientValidStatus.Success : ClientValidStatus.Invalid;
             }
             catch (Exception e)
             {
